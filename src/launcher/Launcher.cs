@@ -26,6 +26,7 @@ namespace SolroRix
         bool busy, ready, statusBusy;
         readonly Timer timer = new Timer();
         FileStream folderLock;
+        static readonly string SiteUrl = Environment.GetEnvironmentVariable("SOLRORIX_SITE") ?? "https://game-server.example/";
 
         public Launcher()
         {
@@ -131,7 +132,7 @@ namespace SolroRix
             try
             {
                 byte[] data = await Updates.Fetch(
-                    "https://game-server.example/index.php?module=server&action=status-xml", 65536);
+                    SiteUrl + "index.php?module=server&action=status-xml", 65536);
                 XmlDocument xml = new XmlDocument();
                 xml.XmlResolver = null;
                 using (var reader = XmlReader.Create(new MemoryStream(data), new XmlReaderSettings
@@ -177,8 +178,8 @@ namespace SolroRix
                 if (Updates.GameRunning(root)) throw new IOException("Закройте Ragnarok перед обновлением.");
                 Updates.Recover(root);
                 message.Text = "Проверка подписи обновлений…";
-                byte[] manifest = await Updates.Fetch("https://game-server.example/patcher/manifest.json", 1048576);
-                byte[] signature = await Updates.Fetch("https://game-server.example/patcher/manifest.sig", 1024);
+                byte[] manifest = await Updates.Fetch(SiteUrl + "patcher/manifest.json", 1048576);
+                byte[] signature = await Updates.Fetch(SiteUrl + "patcher/manifest.sig", 1024);
                 Manifest data = Updates.Verify(manifest, signature);
                 news.Clear();
                 foreach (News item in data.news ?? new News[0])
@@ -199,7 +200,7 @@ namespace SolroRix
                     if (!File.Exists(fullPath) || Updates.FileHash(fullPath) != file.sha256)
                     {
                         message.Text = "Загрузка: " + file.name;
-                        byte[] package = await Updates.Fetch("https://game-server.example/patcher/files/" + file.sha256 + ".grf", file.size);
+                        byte[] package = await Updates.Fetch(SiteUrl + "patcher/files/" + file.sha256 + ".grf", file.size);
                         if (package.LongLength != file.size || Updates.Hash(package) != file.sha256)
                             throw new IOException("Повреждён файл " + file.name);
                         packages.Add(file.name, package);
