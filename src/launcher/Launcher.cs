@@ -208,11 +208,11 @@ namespace SolroRix
                     progress.Value = ++done * 90 / data.files.Length;
                 }
                 Updates.Install(root, data, packages);
-                foreach (string archive in File.ReadAllLines(Path.Combine(root, "DATA.INI")))
+                foreach (string line in File.ReadAllLines(Path.Combine(root, "DATA.INI")))
                 {
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(archive.Trim(), @"^\d+\s*="))
+                    if (!System.Text.RegularExpressions.Regex.IsMatch(line.Trim(), @"^\d+\s*="))
                         continue;
-                    string baseName = archive.Substring(archive.IndexOf('=') + 1).Trim();
+                    string baseName = line.Substring(line.IndexOf('=') + 1).Trim();
                     if (!File.Exists(Path.Combine(root, baseName)))
                         throw new IOException("Отсутствует базовый архив " + baseName
                             + ". Нужен полный клиент SolroRix.");
